@@ -66,8 +66,9 @@ namespace JALNETIX.Browser {
     }
 
     public static class Protocol {
-        public const string ExtensionId = "YOUR_EXTENSION_ID";
-        public const string Origin = "chrome-extension://YOUR_EXTENSION_ID/";
+        // The setup writes this id into allowed_origins of the host manifest (InstallEngine.ExtensionId).
+        public const string ExtensionId = "endhpmjbfpjdpakihkomnppdbdfeegpb";
+        public const string Origin = "chrome-extension://" + ExtensionId + "/";
         public const string HostName = "com.flow.download_manager";
         public const int MaxMessage = 64 * 1024;
 
