@@ -160,7 +160,7 @@ namespace JALNETIX
                     Directory.CreateDirectory(Path.GetDirectoryName(libraryPath));
                     // Written beside the list and swapped in, so a failed write never leaves half a list.
                     var temporary = libraryPath + ".tmp";
-                    File.WriteAllText(temporary, new JavaScriptSerializer().Serialize(Library), Encoding.UTF8);
+                    File.WriteAllText(temporary, new JavaScriptSerializer().Serialize(Library));
                     if (File.Exists(libraryPath)) File.Replace(temporary, libraryPath, null); else File.Move(temporary, libraryPath);
                     StorageError = null;
                 }

@@ -49,6 +49,7 @@ namespace JALNETIX
             close.DialogResult = DialogResult.Cancel;
             CancelButton = close;
             Controls.AddRange(new Control[] { heading, details, caption, expected, error, verify, close });
+            ActiveControl = expected;
             ShowResults();
         }
 
