@@ -48,16 +48,17 @@ namespace MELVOLIN.Tests
         [Fact]
         public void APlaylistIsAssembledIntoOneVideoAndSurvivesAPause()
         {
-            // Six one-second segments, served slowly enough to be seen at work.
+            // Twenty one-second segments, served slowly enough to be seen at work once FFmpeg has
+            // probed the first few.
             var stream = Directory.CreateDirectory(Path.Combine(folder, "stream")).FullName;
-            Ffmpeg("ffmpeg.exe", "-v error -f lavfi -i testsrc=duration=6:size=160x120:rate=10 -f lavfi -i sine=duration=6 -c:v libx264 -g 10 -c:a aac -f hls -hls_time 1 -hls_playlist_type vod \"" + Path.Combine(stream, "live.m3u8") + "\"");
+            Ffmpeg("ffmpeg.exe", "-v error -f lavfi -i testsrc=duration=20:size=160x120:rate=10 -f lavfi -i sine=duration=20 -c:v libx264 -g 10 -c:a aac -f hls -hls_time 1 -hls_playlist_type vod \"" + Path.Combine(stream, "live.m3u8") + "\"");
             foreach (var file in Directory.GetFiles(stream)) server.Files["/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
-            server.Delay = 300;
+            server.Delay = 400;
 
             var item = Start("live.m3u8");
             Assert.Equal("live.mp4", item.FileName);
             PumpUntil(() => item.State == DownloadState.Downloading && item.ProgressFraction > 0);
-            Assert.InRange(item.StreamDurationSeconds, 5.5, 6.5);
+            Assert.InRange(item.StreamDurationSeconds, 19.5, 20.5);
             manager.Pause(item);
             PumpUntil(() => manager.ActiveCount == 0);
             Assert.Equal(DownloadState.Paused, item.State);
@@ -70,7 +71,7 @@ namespace MELVOLIN.Tests
             Assert.Equal(1, item.ProgressFraction);
             Assert.Equal(new FileInfo(item.FilePath).Length, item.Total);
             var duration = double.Parse(Ffmpeg("ffprobe.exe", "-v error -show_entries format=duration -of csv=p=0 \"" + item.FilePath + "\""), CultureInfo.InvariantCulture);
-            Assert.InRange(duration, 5.5, 6.5);
+            Assert.InRange(duration, 19.5, 20.5);
         }
 
         [Fact]
