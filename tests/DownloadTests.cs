@@ -8,31 +8,8 @@ using static MELVOLIN.Tests.TestServer;
 
 namespace MELVOLIN.Tests
 {
-    public class DownloadTests : IDisposable
+    public class DownloadTests : LocalDownloads
     {
-        readonly TestServer server = new TestServer();
-        readonly string folder = TempFolder();
-        readonly string list;
-
-        public DownloadTests()
-        {
-            list = Path.Combine(folder, "list", "downloads.json");
-            Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(RepositoryRoot(), "stubs"));
-        }
-
-        public void Dispose()
-        {
-            server.Dispose();
-            try { Directory.Delete(folder, true); } catch (IOException) { }
-        }
-
-        DownloadManager Manager()
-        {
-            var manager = new DownloadManager(list);
-            manager.Library.Folder = folder;
-            return manager;
-        }
-
         DownloadItem Add(DownloadManager manager, string name, bool start = true) =>
             manager.Add(server.Root + name, folder, name, start, null, null, false, null, true);
 

@@ -8,23 +8,11 @@ using static MELVOLIN.Tests.TestServer;
 
 namespace MELVOLIN.Tests
 {
-    public class HlsTests : IDisposable
+    public class HlsTests : LocalDownloads
     {
-        readonly TestServer server = new TestServer();
-        readonly string folder = TempFolder();
         readonly DownloadManager manager;
 
-        public HlsTests()
-        {
-            Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(RepositoryRoot(), "stubs"));
-            manager = new DownloadManager(Path.Combine(folder, "downloads.json"));
-        }
-
-        public void Dispose()
-        {
-            server.Dispose();
-            Directory.Delete(folder, true);
-        }
+        public HlsTests() { manager = Manager(); }
 
         static string Ffmpeg(string tool, string arguments)
         {

@@ -10,23 +10,11 @@ using static MELVOLIN.Tests.TestServer;
 
 namespace MELVOLIN.Tests
 {
-    public class SecurityTests : IDisposable
+    public class SecurityTests : LocalDownloads
     {
-        readonly TestServer server = new TestServer();
-        readonly string folder = TempFolder();
         readonly DownloadManager manager;
 
-        public SecurityTests()
-        {
-            Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(RepositoryRoot(), "stubs"));
-            manager = new DownloadManager(Path.Combine(folder, "downloads.json"));
-        }
-
-        public void Dispose()
-        {
-            server.Dispose();
-            Directory.Delete(folder, true);
-        }
+        public SecurityTests() { manager = Manager(); }
 
         static string Sha256(byte[] bytes) => BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
 

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using JALNETIX;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -97,6 +98,35 @@ namespace MELVOLIN.Tests
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
+        }
+    }
+
+    /// <summary>
+    /// A local server, a scratch folder and the Defender stand-in, for the tests that download.
+    /// </summary>
+    public abstract class LocalDownloads : IDisposable
+    {
+        internal readonly TestServer server = new TestServer();
+        protected readonly string folder = TestServer.TempFolder();
+        protected readonly string list;
+
+        protected LocalDownloads()
+        {
+            list = Path.Combine(folder, "list", "downloads.json");
+            Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(TestServer.RepositoryRoot(), "stubs"));
+        }
+
+        protected DownloadManager Manager()
+        {
+            var manager = new DownloadManager(list);
+            manager.Library.Folder = folder;
+            return manager;
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+            try { Directory.Delete(folder, true); } catch (IOException) { }
         }
     }
 }
