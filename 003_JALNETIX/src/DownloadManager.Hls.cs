@@ -59,7 +59,8 @@ namespace JALNETIX
         {
             var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var process = Process.Start(start))
-            using (token.Register(() => { try { process.Kill(); } catch (InvalidOperationException) { } }))
+            // The process may end by itself just before the kill.
+            using (token.Register(() => { try { process.Kill(); } catch (Exception ended) when (ended is InvalidOperationException || ended is System.ComponentModel.Win32Exception) { } }))
             {
                 string lastError = null;
                 process.ErrorDataReceived += (sender, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lastError = e.Data.Trim(); };
