@@ -17,7 +17,6 @@ namespace MELVOLIN.Tests
         public void BrowserRequestsAreAnsweredAndFetchedThroughTheWindow()
         {
             server.Files["/clip.mp4"] = Bytes(300000);
-            var manager = Manager();
             using (var form = new Form1(manager))
             {
                 var handle = form.Handle;
@@ -54,7 +53,6 @@ namespace MELVOLIN.Tests
         {
             server.Files["/big.bin"] = Bytes(1 << 20);
             server.Delay = 20;
-            var manager = Manager();
             var item = Add(manager, "big.bin");
             manager.Pump();
             PumpUntil(() => item.Received > 100000);
@@ -76,7 +74,6 @@ namespace MELVOLIN.Tests
         public void TheQueueRunsOnlyAsManyAsAllowed()
         {
             server.Delay = 10;
-            var manager = Manager();
             manager.Library.ParallelDownloads = 1;
             var items = Enumerable.Range(1, 3).Select(n => { server.Files["/" + n + ".bin"] = Bytes(200000); return Add(manager, n + ".bin"); }).ToList();
             PumpUntil(() =>
@@ -94,7 +91,6 @@ namespace MELVOLIN.Tests
         {
             server.Files["/slow.bin"] = Bytes(1 << 20);
             server.Delay = 20;
-            var manager = Manager();
             var kept = Add(manager, "slow.bin");
             var removed = Add(manager, "other.bin", false);
             manager.Remove(removed);
@@ -118,10 +114,10 @@ namespace MELVOLIN.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(list));
             File.WriteAllText(list, "{ not json");
-            var manager = new DownloadManager(list);
-            Assert.NotNull(manager.StorageError);
-            Assert.Empty(manager.Library.Items);
-            manager.Save();
+            var unreadable = new DownloadManager(list);
+            Assert.NotNull(unreadable.StorageError);
+            Assert.Empty(unreadable.Library.Items);
+            unreadable.Save();
             Assert.Equal("{ not json", File.ReadAllText(list));
         }
     }

@@ -10,10 +10,6 @@ namespace MELVOLIN.Tests
 {
     public class HlsTests : LocalDownloads
     {
-        readonly DownloadManager manager;
-
-        public HlsTests() { manager = Manager(); }
-
         static string Ffmpeg(string tool, string arguments)
         {
             var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, tool), arguments) { UseShellExecute = false, RedirectStandardOutput = true };

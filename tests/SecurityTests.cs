@@ -12,10 +12,6 @@ namespace MELVOLIN.Tests
 {
     public class SecurityTests : LocalDownloads
     {
-        readonly DownloadManager manager;
-
-        public SecurityTests() { manager = Manager(); }
-
         static string Sha256(byte[] bytes) => BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
 
         DownloadItem Fetch(string name, byte[] body, string expected)

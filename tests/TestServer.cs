@@ -109,18 +109,14 @@ namespace MELVOLIN.Tests
         internal readonly TestServer server = new TestServer();
         protected readonly string folder = TestServer.TempFolder();
         protected readonly string list;
+        protected readonly DownloadManager manager;
 
         protected LocalDownloads()
         {
             list = Path.Combine(folder, "list", "downloads.json");
             Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(TestServer.RepositoryRoot(), "stubs"));
-        }
-
-        protected DownloadManager Manager()
-        {
-            var manager = new DownloadManager(list);
+            manager = new DownloadManager(list);
             manager.Library.Folder = folder;
-            return manager;
         }
 
         public void Dispose()

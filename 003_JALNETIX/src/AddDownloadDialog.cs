@@ -17,15 +17,7 @@ namespace JALNETIX
         public AddDownloadDialog(DownloadManager manager, string url)
         {
             this.manager = manager;
-            Text = "New download";
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoScaleMode = AutoScaleMode.Dpi;
-            AutoScaleDimensions = new SizeF(96F, 96F);
-            ClientSize = new Size(560, 390);
-            Font = Theme.Font(10);
-            BackColor = Theme.Background;
+            Theme.Dialog(this, "New download", new Size(560, 390));
             this.url = Field("DOWNLOAD URL", url, 20);
             name = Field("FILE NAME (OPTIONAL)", null, 88);
             folder = Field("SAVE TO FOLDER", manager.Library.Folder, 156);

@@ -20,15 +20,7 @@ namespace JALNETIX
         {
             this.manager = manager;
             this.item = item;
-            Text = "Security details";
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoScaleMode = AutoScaleMode.Dpi;
-            AutoScaleDimensions = new SizeF(96F, 96F);
-            ClientSize = new Size(620, 430);
-            Font = Theme.Font(10);
-            BackColor = Theme.Background;
+            Theme.Dialog(this, "Security details", new Size(620, 430));
             var heading = Theme.Label(item.FileName, 14, Theme.Ink, FontStyle.Bold);
             heading.SetBounds(24, 18, 572, 32);
             heading.AutoEllipsis = true;

@@ -29,6 +29,22 @@ namespace JALNETIX
         };
 
         /// <summary>
+        /// A fixed dialog in the brand's look, laid out in 96-DPI units like the main window.
+        /// </summary>
+        public static void Dialog(Form form, string title, Size size)
+        {
+            form.Text = title;
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = form.MinimizeBox = form.ShowInTaskbar = false;
+            form.StartPosition = FormStartPosition.CenterParent;
+            form.AutoScaleMode = AutoScaleMode.Dpi;
+            form.AutoScaleDimensions = new SizeF(96F, 96F);
+            form.ClientSize = size;
+            form.Font = Font(10);
+            form.BackColor = Background;
+        }
+
+        /// <summary>
         /// Binary units with at most one decimal, e.g. "0 B" or "1.5 MB". A negative count is an
         /// unknown size.
         /// </summary>
