@@ -94,10 +94,13 @@ namespace MELVOLIN.Tests
             var kept = Add(manager, "slow.bin");
             var removed = Add(manager, "other.bin", false);
             manager.Remove(removed);
-            manager.Pump();
-            PumpUntil(() => kept.Received > 0);
-            var stopping = manager.StopAsync();
-            PumpUntil(() => stopping.IsCompleted);
+            using (var form = new Form1(manager))
+            {
+                form.Show();
+                PumpUntil(() => kept.Received > 0);
+                form.Close();
+                PumpUntil(() => form.IsDisposed);
+            }
 
             var reloaded = new DownloadManager(list);
             Assert.Null(reloaded.StorageError);

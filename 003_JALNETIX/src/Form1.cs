@@ -534,8 +534,9 @@ namespace JALNETIX
         }
         /// <summary>
         /// Closing runs in two passes. The first pass cancels the close, disables the window, stops
-        /// the timer and awaits the manager's shutdown, then calls Close again. That second call
-        /// gets past the check below because canClose is now set. The closing flag makes any extra
+        /// the timer and awaits the manager's shutdown, then enables the window and calls Close
+        /// again, since a disabled window may ignore Close. That second call gets past the check
+        /// below because canClose is now set. The closing flag makes any extra
         /// close requests during the wait return without starting a second shutdown.
         /// </summary>
         async void ClosingWindow(object sender, FormClosingEventArgs e)
@@ -548,6 +549,7 @@ namespace JALNETIX
             refreshTimer.Stop();
             await manager.StopAsync();
             canClose = true;
+            Enabled = true;
             Close();
         }
 
