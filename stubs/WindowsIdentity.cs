@@ -1,6 +1,7 @@
 // Stand-in for System.Security.Principal.WindowsIdentity, whose User Mono leaves unimplemented.
-// MELVOLIN.exe compiles it only when it is not built on Windows. Being in JALNETIX.Browser, it
-// is found before the framework's type, so BrowserBridge.cs stays as it is.
+// MELVOLIN.exe and MELVOLIN.BrowserHost.exe compile it only when they are not built on Windows.
+// Being in JALNETIX.Browser, it is found before the framework's type, so BrowserBridge.cs and
+// Browser.cs stay as they are.
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
