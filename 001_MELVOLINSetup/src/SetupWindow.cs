@@ -136,9 +136,10 @@ namespace MELVOLIN.Setup
         {
             heading.Text = "MELVOLIN is ready — enable it in Chrome";
             description.Text = "First install: open chrome://extensions, turn on Developer mode, choose Load unpacked, and select the extension folder below.\n\nUpdating: click Reload on MELVOLIN's extension card, then refresh your video pages.";
-            // Launch moves to 435 so it sits below the Chrome buttons at 319. The shortcut choice
-            // is already applied, so that box is hidden.
-            description.Height = 111; desktop.Visible = false; launch.SetBounds(33, 435, 400, 28); progress.Visible = false; chromeButton.Visible = folderButton.Visible = copyButton.Visible = true;
+            // Launch moves to 435 so it sits below the Chrome buttons at 319, and is enabled again
+            // after an install, so it can still be cleared before Finish. The shortcut choice is
+            // already applied, so that box is hidden.
+            description.Height = 111; desktop.Visible = false; launch.SetBounds(33, 435, 400, 28); launch.Enabled = true; progress.Visible = false; chromeButton.Visible = folderButton.Visible = copyButton.Visible = true;
             status.Text = "Chrome requires you to approve local extensions. Setup has installed the app, browser connection, and extension files together."; mainButton.Text = "Finish";
         }
         /// <summary>
