@@ -116,11 +116,12 @@ namespace JALNETIX
             searchHint.SetBounds(40, 8, 218, 22);
             searchHint.Click += (sender, e) => search.Focus();
             searchBox.Controls.Add(searchHint);
-            // The hint label sits on top of the text box as a placeholder. It comes back on focus
-            // loss only when the box is empty.
+            // The hint label sits on top of the text box as a placeholder. It comes back only when
+            // the box is empty and unfocused: on focus loss, or when an add clears the search.
             searchHint.BringToFront();
             search.GotFocus += (sender, e) => searchHint.Visible = false;
             search.LostFocus += (sender, e) => searchHint.Visible = search.Text.Length == 0;
+            search.TextChanged += (sender, e) => { if (!search.Focused) searchHint.Visible = search.Text.Length == 0; };
             var pauseAll = Theme.Button("Pause all");
             pauseAll.Width = 102; pauseAll.Top = 18; pauseAll.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             var resumeAll = Theme.Button("Resume all");

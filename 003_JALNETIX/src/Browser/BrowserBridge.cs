@@ -131,8 +131,9 @@ namespace JALNETIX.Browser
                         await pipe.WaitForConnectionAsync(stopped.Token).ConfigureAwait(false);
                         using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopped.Token))
                         {
-                            // This one 15-second budget covers the read, the handler and the
-                            // write.
+                            // This one 15-second budget covers the read and the handler. The
+                            // reply is written even after it runs out, so the error reaches the
+                            // browser.
                             timeout.CancelAfter(TimeSpan.FromSeconds(15));
                             BrowserReply reply;
                             try
@@ -151,7 +152,7 @@ namespace JALNETIX.Browser
                                     reply = await (await Task.WhenAny(receive(request), canceled.Task).ConfigureAwait(false)).ConfigureAwait(false);
                             }
                             catch (Exception ex) { reply = new BrowserReply { error = ex.Message }; }
-                            await Protocol.WriteAsync(pipe, reply, timeout.Token).ConfigureAwait(false);
+                            await Protocol.WriteAsync(pipe, reply, stopped.Token).ConfigureAwait(false);
                         }
                     }
                 }
