@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace MELVOLIN.Setup {
     /// <summary>
     /// Shell and registry side of setup, applied and removed per install root.
