@@ -248,10 +248,9 @@ namespace JALNETIX
             string[] names = { "All downloads", "In progress", "Completed", "Paused", "Failed" };
             foreach (var name in names)
             {
-                var text = name;
                 var button = new Button
                 {
-                    Text = text, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(14, 0, 0, 0),
+                    Text = name, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(14, 0, 0, 0),
                     FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(198, 189, 159), BackColor = sidebar.BackColor,
                     Font = Theme.Font(10), Cursor = Cursors.Hand
                 };
@@ -259,8 +258,8 @@ namespace JALNETIX
                 button.FlatAppearance.MouseOverBackColor = Color.FromArgb(72, 64, 38);
                 button.SetBounds(14, y, 194, 46);
                 y += 54;
-                button.Click += (c, e) => { filter = text; RefreshView(); };
-                navigation.Add(text, button);
+                button.Click += (c, e) => { filter = name; RefreshView(); };
+                navigation.Add(name, button);
                 sidebar.Controls.Add(button);
             }
             var footer = new Panel { Height = 226, Dock = DockStyle.Bottom, Padding = new Padding(24), BackColor = Color.FromArgb(56, 49, 24) };
@@ -270,7 +269,7 @@ namespace JALNETIX
             queueCaption.SetBounds(24, 48, 185, 25);
             var concurrency = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Font(10), BackColor = Color.White };
             concurrency.SetBounds(24, 80, 172, 30);
-            concurrency.Items.AddRange(Enumerable.Range(1, 8).Select(i => (object)(i + (i == 1 ? " file at a time" : " files at a time"))).ToArray());
+            concurrency.Items.AddRange(Enumerable.Range(1, 8).Select(i => i + (i == 1 ? " file at a time" : " files at a time")).ToArray());
             // This requires ParallelDownloads to be between 1 and 8, the range of the list;
             // otherwise setting SelectedIndex throws. It is set before the handler is attached, so
             // startup does not trigger a save.
@@ -461,10 +460,9 @@ namespace JALNETIX
                 TextRenderer.DrawText(e.Graphics, item.State + percent, regular, new Rectangle(bounds.X + 12, bounds.Y + 12, bounds.Width - 20, 22), accent, TextFormatFlags.EndEllipsis);
             var bar = new Rectangle(bounds.X + 13, bounds.Y + 42, bounds.Width - 28, 4);
             using (var track = new SolidBrush(Theme.Border)) e.Graphics.FillRectangle(track, bar);
-            double fraction = item.ProgressFraction;
             // The fill width scales with the fraction. A 200 px cell gives a 172 px bar, and at
             // 0.5 the fill is 86 px.
-            using (var fill = new SolidBrush(accent)) e.Graphics.FillRectangle(fill, bar.X, bar.Y, (int)(bar.Width * fraction), 4);
+            using (var fill = new SolidBrush(accent)) e.Graphics.FillRectangle(fill, bar.X, bar.Y, (int)(bar.Width * item.ProgressFraction), 4);
             e.Handled = true;
         }
         DownloadItem Selected() => grid == null || grid.CurrentRow == null ? null : grid.CurrentRow.Tag as DownloadItem;
