@@ -59,7 +59,7 @@ namespace JALNETIX.Browser
     public sealed class BrowserReply { public bool ok { get; set; } public string error { get; set; } public string fileName { get; set; } public bool requiresApproval { get; set; } public string warnings { get; set; } }
     public static class Protocol
     {
-        public const string ExtensionId = "EXTENSION_ID_PLACEHOLDER";
+        public const string ExtensionId = "endhpmjbfpjdpakihkomnppdbdfeegpb";
         public const string Origin = "chrome-extension://" + ExtensionId + "/";
         public const string HostName = "com.flow.download_manager";
         public const int MaxMessage = 64 * 1024;
